@@ -24,7 +24,7 @@ public class Game
     public readonly FlashlightItem Flashlight;
     public readonly Dictionary<string, GrabbableObject> Items = new Dictionary<string, GrabbableObject>();
     public Terminal Terminal;
-    readonly Dictionary<WraithAI, int> _lastState = new Dictionary<WraithAI, int>();
+    readonly Dictionary<WraithAI, (int state, int shrieks)> _last = new Dictionary<WraithAI, (int, int)>();
     int _lastHealth = 100, _round;
 
     public Game()
@@ -142,7 +142,7 @@ public class Game
                     break;
                 case "land":
                     RoundManager.Instance.LoadNewLevel(++_round, FindMoon(a[1]));
-                    _lastState.Clear();
+                    _last.Clear();
                     Console.WriteLine("Landed on " + RoundManager.Instance.currentLevel.PlanetName + "; spawned: "
                         + (RoundManager.Instance.SpawnedEnemies.Count == 0 ? "nothing" : string.Join(", ", RoundManager.Instance.SpawnedEnemies.Select(e => e.enemyType.enemyName))));
                     Wait(Frame);
@@ -198,8 +198,12 @@ public class Game
                     break;
                 case "status":
                     foreach (var w in WraithAI.Instances)
+                    {
+                        var whisper = w.GetComponentsInChildren<AudioSource>().First(s => s.name == "Whisper");
                         Console.WriteLine("Wraith #" + w.NetworkObjectId + ": " + w.currentBehaviourState.name + " at " + w.transform.position
-                            + ", " + (w.GetComponentInChildren<Renderer>(true).enabled ? "visible" : "hidden"));
+                            + ", " + (w.GetComponentInChildren<Renderer>(true).enabled ? "visible" : "hidden")
+                            + FormattableString.Invariant($", whisper {whisper.volume:F2} at pitch {whisper.pitch:F2}, eye light {w.GetComponentInChildren<Light>(true).intensity:F0} lm"));
+                    }
                     if (WraithAI.Instances.Count == 0) Console.WriteLine("No Wraith here");
                     Console.WriteLine("You: at " + Player.transform.position + ", health " + Player.health + (Player.isPlayerDead ? ", dead" : ", alive"));
                     break;
@@ -232,7 +236,8 @@ public class Game
         return true;
     }
 
-    // Time passes frame by frame; a Wraith's change of state and a hit on the player are told.
+    // Time passes frame by frame; a Wraith's change of state, its shriek and a hit on the player
+    // are told.
     public void Wait(float seconds)
     {
         for (float t = 0f; t < seconds - 0.0001f; t += Frame)
@@ -240,9 +245,14 @@ public class Game
             Time.Step(Frame);
             foreach (var w in WraithAI.Instances)
             {
-                if (_lastState.TryGetValue(w, out int s) && s != w.currentBehaviourStateIndex)
-                    Console.WriteLine("Wraith #" + w.NetworkObjectId + ": " + w.enemyBehaviourStates[s].name + " -> " + w.currentBehaviourState.name);
-                _lastState[w] = w.currentBehaviourStateIndex;
+                int shrieks = w.GetComponentsInChildren<AudioSource>().First(s => s.name == "Sfx").oneShots.Count;
+                if (_last.TryGetValue(w, out var last))
+                {
+                    if (last.state != w.currentBehaviourStateIndex)
+                        Console.WriteLine("Wraith #" + w.NetworkObjectId + ": " + w.enemyBehaviourStates[last.state].name + " -> " + w.currentBehaviourState.name);
+                    if (shrieks > last.shrieks) Console.WriteLine("Wraith #" + w.NetworkObjectId + " shrieks");
+                }
+                _last[w] = (w.currentBehaviourStateIndex, shrieks);
             }
             if (Player.health < _lastHealth)
                 Console.WriteLine("You were hit: health " + Player.health + (Player.isPlayerDead ? ", dead" : ""));

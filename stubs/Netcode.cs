@@ -115,7 +115,7 @@ namespace Unity.Netcode
     {
         static ulong _nextId;
         public ulong NetworkObjectId { get; private set; }
-        public ulong OwnerClientId { get; set; }
+        public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
         public bool IsOwner => IsSpawned && NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
 

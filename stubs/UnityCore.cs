@@ -37,21 +37,20 @@ namespace UnityEngine
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Clone(original, position, rotation);
 
         // A copy of the whole tree: a new component of the same type for each one, its public and
         // [SerializeField] fields copied, references into the tree pointed at the copies. Private
         // state comes from the field initializers, as in Unity.
-        static T Clone<T>(T original, Vector3? position, Quaternion rotation) where T : Object
+        static T Clone<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var source = original as GameObject ?? (original as Component).gameObject;
             var map = new Dictionary<Object, Object>();
             var copy = CopyTree(source, map);
             copy.name = source.name + "(Clone)";
-            copy.transform.localPosition = position ?? source.transform.position;
-            copy.transform.localRotation = position.HasValue ? rotation : source.transform.rotation;
+            copy.transform.localPosition = position;
+            copy.transform.localRotation = rotation;
             foreach (var pair in map)
                 if (pair.Key is Component c && !(c is Transform)) CopyFields(c, pair.Value, map);
             if (copy.activeInHierarchy) copy.Wake();
@@ -277,7 +276,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)

@@ -235,9 +235,8 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random _rng = new System.Random(0);
+        static readonly System.Random _rng = new System.Random(0);
 
-        public static void InitState(int seed) => _rng = new System.Random(seed);
         public static float value => (float)_rng.NextDouble();
         // The float range includes max, the int range doesn't, as in Unity.
         public static float Range(float min, float max) => min + (max - min) * value;

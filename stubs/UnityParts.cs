@@ -11,7 +11,6 @@ namespace UnityEngine
     public struct Bounds
     {
         public Vector3 min, max;
-        public Vector3 size => max - min;
     }
 
     public class Mesh : Object
@@ -30,7 +29,6 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(int[] triangles, int submesh) => _triangles[submesh] = new List<int>(triangles);
-        public int[] GetTriangles(int submesh) => _triangles[submesh].ToArray();
 
         // Each vertex gets the normalized sum of the normals of the triangles that use it.
         public void RecalculateNormals()
@@ -79,7 +77,6 @@ namespace UnityEngine
         public Color GetColor(string name) => _values.TryGetValue(name, out var v) ? (Color)v : default;
         public void SetFloat(string name, float value) => _values[name] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Renderer : Behaviour
@@ -123,12 +120,6 @@ namespace UnityEngine
         public bool SetData(float[] data, int offsetSamples)
         {
             System.Array.Copy(data, 0, _data, offsetSamples * channels, System.Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            System.Array.Copy(_data, offsetSamples * channels, data, 0, System.Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
     }
