@@ -87,5 +87,21 @@ public class NetworkTests
         Assert.Equal("Drift", State(hitter));
         Assert.True(Vector3.Distance(near.transform.position, Vector3.zero) < 3f);
         Assert.Equal("Flee", State(near));
+
+        // The client's light report and its own player's jump arrive as messages too.
+        var w = FreshAt(0f, 0f, 8f);
+        AsClient("light on");
+        Assert.Equal("Flee", State(w));
+        w = FreshAt(20f, 0f, 0f);
+        AsClient("jump");
+        Assert.Equal("Hunt", State(w));
+    }
+
+    // The commands run with this machine playing a client, whose reports go to the host as messages.
+    static void AsClient(string command)
+    {
+        NetworkManager.Singleton.IsServer = false;
+        try { Do(command); }
+        finally { NetworkManager.Singleton.IsServer = true; }
     }
 }

@@ -89,8 +89,8 @@ public class WraithJobTests
     [Fact]
     public void TheModelHasItsPartsAndTheIdleMotionMovesIt()
     {
-        var w = Fresh();
-        Do("tp 0 50 0");
+        // In sight, where the idle motion runs.
+        var w = FreshAt(0f, 0f, 6f);
         var body = w.transform.Find("WraithModel/Scaler/Body");
         foreach (string part in new[] { "Cloak", "Ribcage", "HoodPivot/Hood", "HoodPivot/Void", "HoodPivot/Eyes/EyeL", "HoodPivot/Eyes/EyeR",
                      "ShoulderL/Sleeve", "ShoulderL/Bones", "ShoulderR/Sleeve", "ShoulderR/Bones" })
