@@ -31,8 +31,9 @@ public class NetworkTests
     [Fact]
     public void ALightOnItMakesItFlee()
     {
+        // Visibility is checked every 0.1 s: a light reaches only a Wraith seen.
         var w = FreshAt(0f, 0f, 8f);
-        Do("light on");
+        Do("wait 0.1", "light on");
         Assert.Equal("Flee", State(w));
         Vector3 before = w.transform.position;
         Do("wait 0.5");
@@ -52,20 +53,20 @@ public class NetworkTests
         // behind a wall, the light doesn't count; the helmet light does.
         var w = FreshAt(0f, 0f, 8f);
         Host.Flashlight.isPocketed = true;
-        Do("light on", "light off");
+        Do("wait 0.1", "light on", "light off");
         Host.Flashlight.isPocketed = false;
         Assert.Equal("Drift", State(w));
         w = FreshAt(0f, 0f, 16f);
-        Do("light on", "light off");
+        Do("wait 0.1", "light on", "light off");
         Assert.Equal("Drift", State(w));
         w = FreshAt(4f, 0f, 8f);
-        Do("light on", "light off");
+        Do("wait 0.1", "light on", "light off");
         Assert.Equal("Drift", State(w));
         w = FreshAt(34f, 0f, 6f);
-        Do("tp 20 0 6", "look 34 1.5 6", "wait 0.2", "light on", "light off");
+        Do("tp 20 0 6", "look 34 1.5 6", "wait 0.1", "light on", "light off");
         Assert.Equal("Drift", State(w));
         w = FreshAt(0f, 0f, 8f);
-        Do("helmet on");
+        Do("wait 0.1", "helmet on");
         Assert.Equal("Flee", State(w));
     }
 
@@ -90,6 +91,7 @@ public class NetworkTests
 
         // The client's light report and its own player's jump arrive as messages too.
         var w = FreshAt(0f, 0f, 8f);
+        Do("wait 0.1");
         AsClient("light on");
         Assert.Equal("Flee", State(w));
         w = FreshAt(20f, 0f, 0f);
