@@ -199,7 +199,7 @@ public class Game
                 case "status":
                     foreach (var w in WraithAI.Instances)
                     {
-                        var whisper = w.GetComponentsInChildren<AudioSource>().First(s => s.name == "Whisper");
+                        var whisper = Source(w, "Whisper");
                         Console.WriteLine("Wraith #" + w.NetworkObjectId + ": " + w.currentBehaviourState.name + " at " + w.transform.position
                             + ", " + (w.GetComponentInChildren<Renderer>(true).enabled ? "visible" : "hidden")
                             + FormattableString.Invariant($", whisper {whisper.volume:F2} at pitch {whisper.pitch:F2}, eye light {w.GetComponentInChildren<Light>(true).intensity:F0} lm"));
@@ -245,7 +245,7 @@ public class Game
             Time.Step(Frame);
             foreach (var w in WraithAI.Instances)
             {
-                int shrieks = w.GetComponentsInChildren<AudioSource>().First(s => s.name == "Sfx").oneShots.Count;
+                int shrieks = Source(w, "Sfx").oneShots.Count;
                 if (_last.TryGetValue(w, out var last))
                 {
                     if (last.state != w.currentBehaviourStateIndex)
@@ -264,6 +264,10 @@ public class Game
     SelectableLevel FindMoon(string name) =>
         StartOfRound.Instance.levels.FirstOrDefault(l => l.PlanetName.TrimStart("0123456789".ToCharArray()).Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
         ?? throw new KeyNotFoundException(name);
+
+    // One of the audio sources a Wraith makes for itself: "Whisper" or "Sfx".
+    public static AudioSource Source(WraithAI w, string name) =>
+        w.GetComponentsInChildren<AudioSource>(true).Single(s => s.name == name);
 
     static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);
     static Vector3 Vec(string[] a, int i) => new Vector3(Num(a[i]), Num(a[i + 1]), Num(a[i + 2]));

@@ -17,7 +17,7 @@ public class NetworkTests
         Assert.Equal(0f, p.sprintMeter);
         Assert.True(Vector3.Distance(w.transform.position, p.transform.position) >= Plugin.VanishDistance.Value);
         Assert.Equal("Drift", State(w));
-        Assert.Equal((WraithAudio.Shriek, 0.8f), Source(w, "Sfx").oneShots.Last());
+        Assert.Equal((WraithAudio.Shriek, 0.8f), Game.Source(w, "Sfx").oneShots.Last());
         Do("wait 0.2");
         Assert.True(p.transform.position.x < -0.3f); // pushed away from it
 
@@ -39,7 +39,7 @@ public class NetworkTests
         Do("wait 0.5");
         Assert.True(Vector3.Distance(before, w.transform.position) > 0.45f * Plugin.FleeSpeed.Value);
         // Every machine hears the shriek.
-        var sfx = Source(w, "Sfx");
+        var sfx = Game.Source(w, "Sfx");
         Assert.Equal((WraithAudio.Shriek, 1f), sfx.oneShots.Last());
         Assert.Equal(1f, sfx.pitch);
         Do("wait 10");

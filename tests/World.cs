@@ -77,7 +77,4 @@ public static class World
     }
 
     public static string State(WraithAI w) => w.currentBehaviourState.name;
-
-    public static AudioSource Source(WraithAI w, string name) =>
-        w.GetComponentsInChildren<AudioSource>(true).Single(s => s.name == name);
 }

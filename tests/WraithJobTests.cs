@@ -63,7 +63,7 @@ public class WraithJobTests
         Assert.Equal(1.7f, WraithAudio.Shriek.length, 3);
         var w = Fresh();
         Do("tp 0 50 0", "wait 3");
-        var whisper = Source(w, "Whisper");
+        var whisper = Game.Source(w, "Whisper");
         Assert.Same(WraithAudio.Whisper, whisper.clip);
         Assert.True(whisper.loop && whisper.isPlaying);
         Assert.Equal(Plugin.WhisperRange.Value, whisper.maxDistance);
@@ -83,7 +83,7 @@ public class WraithJobTests
 
         w.HostFlee(Vector3.zero);
         Do("wait 0.1");
-        Assert.Equal(WraithAudio.Shriek, Source(w, "Sfx").oneShots.Last().clip);
+        Assert.Equal(WraithAudio.Shriek, Game.Source(w, "Sfx").oneShots.Last().clip);
     }
 
     [Fact]
