@@ -235,8 +235,8 @@ public static class WraithModel
             float t = y / topY;
             // t runs from 0 at the hem to 1 at topY (2.22). The widening blends in between t 0.55
             // and 0.85, about y 1.22 to 1.89.
-            float px = Mathf.Lerp(1f, 1.30f, Mathf.SmoothStep(0.55f, 0.85f, t));
-            float pz = Mathf.Lerp(1f, 0.80f, Mathf.SmoothStep(0.55f, 0.85f, t));
+            float px = Mathf.Lerp(1f, 1.30f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.55f, 0.85f, t)));
+            float pz = Mathf.Lerp(1f, 0.80f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.55f, 0.85f, t)));
             // Upper rings shift forward by up to 0.22 at the top.
             float face = Mathf.Pow(t, 2.2f) * 0.22f;
             // Even segments sit 5% out and odd ones 3% in, a pleat that fades to nothing at the

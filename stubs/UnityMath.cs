@@ -200,6 +200,11 @@ namespace UnityEngine
             return to * t + from * (1f - t);
         }
 
+        public static float InverseLerp(float a, float b, float value)
+        {
+            return a != b ? Clamp01((value - a) / (b - a)) : 0f;
+        }
+
         public static float DeltaAngle(float current, float target)
         {
             float d = Repeat(target - current, 360f);

@@ -95,7 +95,10 @@ public class WraithJobTests
         foreach (string part in new[] { "Cloak", "Ribcage", "HoodPivot/Hood", "HoodPivot/Void", "HoodPivot/Eyes/EyeL", "HoodPivot/Eyes/EyeR",
                      "ShoulderL/Sleeve", "ShoulderL/Bones", "ShoulderR/Sleeve", "ShoulderR/Bones" })
             Assert.True(body.Find(part).GetComponent<Renderer>() != null, part);
-        Assert.Equal(2, body.Find("Cloak").GetComponent<MeshFilter>().sharedMesh.subMeshCount);
+        var cloak = body.Find("Cloak").GetComponent<MeshFilter>().sharedMesh;
+        Assert.Equal(2, cloak.subMeshCount);
+        // The hem (radius 0.5, pleats 5% out) isn't widened: that starts above the waist.
+        Assert.InRange(cloak.vertices.Where(p => p.y < 0.25f).Max(p => Mathf.Abs(p.x)), 0.52f, 0.526f);
         Assert.Equal(14, body.Find("Tatters").childCount);
         Assert.Null(body.Find("HoodPivot/Void").GetComponent<Collider>());
         var eye = body.Find("HoodPivot/Eyes/EyeL").GetComponent<Renderer>().sharedMaterial;
