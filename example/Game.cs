@@ -262,7 +262,7 @@ public class Game
 
     // A moon by its name without the number, in any case: "vow" is "56 Vow".
     SelectableLevel FindMoon(string name) =>
-        StartOfRound.Instance.levels.FirstOrDefault(l => l.PlanetName.TrimStart("0123456789".ToCharArray()).Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
+        StartOfRound.Instance.levels.FirstOrDefault(l => WraithEnemy.MoonName(l).Equals(name, StringComparison.OrdinalIgnoreCase))
         ?? throw new KeyNotFoundException(name);
 
     // One of the audio sources a Wraith makes for itself: "Whisper" or "Sfx".

@@ -74,8 +74,7 @@ public static class WraithEnemy
 
         foreach (var level in __instance.levels)
         {
-            // A level's PlanetName carries its number: "56 Vow" is Vow.
-            string moon = level.PlanetName.TrimStart("0123456789".ToCharArray()).Trim();
+            string moon = MoonName(level);
             if (!named.TryGetValue(moon, out int rarity))
             {
                 if (others == null) continue;
@@ -85,4 +84,7 @@ public static class WraithEnemy
             level.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = WraithType, rarity = rarity });
         }
     }
+
+    // A level's PlanetName carries its number: "56 Vow" is Vow.
+    public static string MoonName(SelectableLevel level) => level.PlanetName.TrimStart("0123456789".ToCharArray()).Trim();
 }
