@@ -86,7 +86,7 @@ namespace WraithMod
                 new EnemyBehaviourState { name = "Hunt" },
                 new EnemyBehaviourState { name = "Flee" }
             };
-            currentBehaviourState = enemyBehaviourStates[0];
+            currentBehaviourState = enemyBehaviourStates[StateDrift];
             updatePositionThreshold = 0.25f;
             base.Start();
 
@@ -300,8 +300,7 @@ namespace WraithMod
                 if (hottestVal > 0.4f)
                 {
                     Vector3 spot = new Vector3((hottest.x + 0.5f) * HeatCell, (hottest.y + 0.5f) * HeatCell, (hottest.z + 0.5f) * HeatCell);
-                    float d0;
-                    Vector3 node = NearestNode(spot, out d0);
+                    Vector3 node = NearestNode(spot, out _);
                     // NearestNode returns Vector3.zero when there are no nodes, so the raw cell
                     // centre is used instead.
                     _moveTarget = node != Vector3.zero ? node : spot;
@@ -350,11 +349,10 @@ namespace WraithMod
             float reach = Mathf.Max(range, 8f) * Plugin.HearingMultiplier.Value;
             if (dist > reach) return;
 
-            float d0;
-            NearestNode(pos, out d0);
+            NearestNode(pos, out float nodeDistance);
             // Sounds from outside (or from a room it can't path to) don't count at all - same way
             // the game's own enemies ignore open-air noise.
-            if (d0 > 18f) return;
+            if (nodeDistance > 18f) return;
 
             AddHeat(pos, loudness);
 
@@ -379,9 +377,8 @@ namespace WraithMod
             float dist = Vector3.Distance(pos, transform.position);
             if (dist > cap) return;
 
-            float d0;
-            NearestNode(pos, out d0);
-            if (d0 > 18f) return;
+            NearestNode(pos, out float nodeDistance);
+            if (nodeDistance > 18f) return;
 
             AddHeat(pos, 1f);
 
@@ -674,10 +671,10 @@ namespace WraithMod
             if (d.magnitude > 1.4f || vert < -0.8f || vert > 2.4f) return;
 
             _hitCooldown = 1.8f;
-            int d0 = Plugin.Damage.Value;
-            if (player.health <= d0) d0 = 100; // a hit that would leave 0 HP kills outright
+            int damage = Plugin.Damage.Value;
+            if (player.health <= damage) damage = 100; // a hit that would leave 0 HP kills outright
             // The push is horizontal, from the Wraith toward the player, at strength 6.
-            player.DamagePlayer(d0, true, true, CauseOfDeath.Mauling, 0, false, (d).normalized * 6f);
+            player.DamagePlayer(damage, true, true, CauseOfDeath.Mauling, 0, false, d.normalized * 6f);
             player.sprintMeter = 0f;
 
             if (_sfx != null)
