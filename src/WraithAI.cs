@@ -35,11 +35,11 @@ namespace WraithMod
 
         // Boomboxes and horns keep making noise, so once it's reached one it stops
         // counting it as a new sound.
-        private readonly HashSet<int> _ignoredBoomboxes = new HashSet<int>();
+        private readonly HashSet<int> _ignoredItems = new HashSet<int>();
         /// <summary>
         /// Zero means the current target is not a tracked item. Non-item noises reset it to zero.
         /// </summary>
-        private int _huntingBoomboxId;
+        private int _huntingItemId;
         private float _syncTimer;
 
         // Remembering where players have been.
@@ -225,7 +225,7 @@ namespace WraithMod
                             _searching = true;
                             // Resetting _lastHeardTime gives the search a full 8 s after it
                             // blacklists the item.
-                            if (_huntingBoomboxId != 0) { _ignoredBoomboxes.Add(_huntingBoomboxId); _huntingBoomboxId = 0; _lastHeardTime = Time.time; }
+                            if (_huntingItemId != 0) { _ignoredItems.Add(_huntingItemId); _huntingItemId = 0; _lastHeardTime = Time.time; }
                         }
                     }
                     else
@@ -359,19 +359,19 @@ namespace WraithMod
             _lastHeardPos = pos;
             _lastHeardTime = Time.time;
             // Clearing the id stops a player's noise from blacklisting an item when it is reached.
-            _huntingBoomboxId = 0;
+            _huntingItemId = 0;
             if (currentBehaviourStateIndex != StateHunt) SetState(StateHunt);
         }
 
         // An item making noise - held or set down: a boombox, a toy, a horn,
         // the whoopie cushion, a radar booster.
         // Left in a pocket, the sound is muffled and travels less far.
-        public void HostHearItemNoise(Vector3 pos, bool pocketed, int boomboxId)
+        public void HostHearItemNoise(Vector3 pos, bool pocketed, int itemId)
         {
             if (!IsOwner || isEnemyDead || currentBehaviourStateIndex == StateFlee) return;
 
             // Only non-zero ids can be blacklisted.
-            if (boomboxId != 0 && _ignoredBoomboxes.Contains(boomboxId)) return; // already been there
+            if (itemId != 0 && _ignoredItems.Contains(itemId)) return; // already been there
 
             float cap = Plugin.ItemNoiseRange.Value * (pocketed ? 0.5f : 1f);
             float dist = Vector3.Distance(pos, transform.position);
@@ -385,7 +385,7 @@ namespace WraithMod
             _lastHeardPos = pos;
             _lastHeardTime = Time.time;
             // The id is stored so that reaching this spot can blacklist the item.
-            _huntingBoomboxId = boomboxId;
+            _huntingItemId = itemId;
             if (currentBehaviourStateIndex != StateHunt) SetState(StateHunt);
         }
 
