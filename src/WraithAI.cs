@@ -75,7 +75,7 @@ namespace WraithMod
         /// This holds the node count the cache was built from. The cache is rebuilt only when that
         /// count changes.
         /// </summary>
-        private int _nodePosSource = -1;
+        private int _nodePosCount = -1;
         private readonly List<Vector3Int> _heatKeys = new List<Vector3Int>();
 
         public override void Start()
@@ -448,12 +448,12 @@ namespace WraithMod
         {
             if (allAINodes == null || allAINodes.Length == 0)
                 allAINodes = GameObject.FindGameObjectsWithTag("AINode");
-            if (_nodePos != null && _nodePosSource == allAINodes.Length) return;
+            if (_nodePos != null && _nodePosCount == allAINodes.Length) return;
 
             _nodePos = new Vector3[allAINodes.Length];
             for (int i = 0; i < allAINodes.Length; i++)
                 _nodePos[i] = allAINodes[i] != null ? allAINodes[i].transform.position : new Vector3(float.NaN, 0f, 0f);
-            _nodePosSource = allAINodes.Length;
+            _nodePosCount = allAINodes.Length;
         }
 
         private void AddHeat(Vector3 pos, float amount)
