@@ -49,14 +49,14 @@ public static class WraithModel
         MakeMeshChild(hoodPivot, "Hood", BuildHood(), cloak, cloakInner);
 
         // Void: a black block filling the inside of the hood.
-        var slit = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        var hoodVoid = GameObject.CreatePrimitive(PrimitiveType.Cube);
         // CreatePrimitive adds a collider. It is removed at once, so the block is purely visual.
-        Strip(slit);
-        slit.name = "Void";
-        slit.transform.SetParent(hoodPivot, false);
-        slit.transform.localPosition = new Vector3(0f, -0.02f, 0.02f);
-        slit.transform.localScale = new Vector3(0.36f, 0.44f, 0.32f);
-        slit.GetComponent<Renderer>().sharedMaterial = dark;
+        RemoveCollider(hoodVoid);
+        hoodVoid.name = "Void";
+        hoodVoid.transform.SetParent(hoodPivot, false);
+        hoodVoid.transform.localPosition = new Vector3(0f, -0.02f, 0.02f);
+        hoodVoid.transform.localScale = new Vector3(0.36f, 0.44f, 0.32f);
+        hoodVoid.GetComponent<Renderer>().sharedMaterial = dark;
 
         var eyes = new GameObject("Eyes").transform;
         eyes.SetParent(hoodPivot, false);
@@ -481,7 +481,7 @@ public static class WraithModel
         return go;
     }
 
-    static void Strip(GameObject go)
+    static void RemoveCollider(GameObject go)
     {
         var col = go.GetComponent<Collider>();
         if (col != null) UnityEngine.Object.DestroyImmediate(col);
