@@ -50,7 +50,7 @@ public static class WraithAudio
         /// The state wraps modulo 2^32, so a given seed always yields the same sequence; dividing
         /// by 2^32 scales it to roughly 0..1.
         /// </summary>
-        public float Next() { _s = _s * 1664525u + 1013904223u; return (_s / 4294967296f); }
+        public float Next() { _s = _s * 1664525u + 1013904223u; return _s / 4294967296f; }
         public float Bi() => Next() * 2f - 1f;
     }
 
@@ -212,12 +212,12 @@ public static class WraithAudio
         // Each line's delay is its buffer length, 1.6 times these values: 1557 becomes 2491
         // samples, about 56 ms.
         int[] pipeLen = { 1557, 1617, 1491, 1422 };   // short; recirculate for the tunnel
-        int[] throw_ = { 225, 556 };                  // allpass to mix the pipe out
+        int[] throwLen = { 225, 556 };                // allpass to mix the pipe out
         var pipe = new float[4][];
         var pidx = new int[4]; var plp = new float[4];   // per-line feedback lowpass
         for (int i = 0; i < 4; i++) pipe[i] = new float[(int)(pipeLen[i] * 1.6f)];
         var ap = new float[2][]; var apIdx = new int[2];
-        for (int i = 0; i < 2; i++) ap[i] = new float[throw_[i]];
+        for (int i = 0; i < 2; i++) ap[i] = new float[throwLen[i]];
         var result = new float[total];
 
         // when looping, a first pass fills the lines so the tail wraps around
