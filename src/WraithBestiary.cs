@@ -103,17 +103,16 @@ public static class WraithBestiary
     {
         try
         {
-            var t = __instance;
-            EnsureEntry(t);
+            EnsureEntry(__instance);
 
             // On the host, mirror our saved unlock flag into the terminal's
             // list of scanned enemies.
-            if (t.IsServer
+            if (__instance.IsServer
                 && !StartOfRound.Instance.isChallengeFile
                 && ES3.Load(SaveKey, GameNetworkManager.Instance.currentSaveFileName, false)
-                && !t.scannedEnemyIDs.Contains(FileId))
+                && !__instance.scannedEnemyIDs.Contains(FileId))
             {
-                t.scannedEnemyIDs.Add(FileId);
+                __instance.scannedEnemyIDs.Add(FileId);
             }
         }
         catch (System.Exception e) { Plugin.Log.LogError("Bestiary entry failed: " + e); }
